@@ -77,7 +77,7 @@ namespace QuabeNix.ZALVOTOInventory
 
         public static CurrentAgentConfig Config { get; private set; }
         public static InboundMessageQueue InboundQueue { get; }
-        public static IInventoryProgramInfo Info => InventoryProgramInfo.Root;
+        public static IInventoryProgramInfo Info => AgentProgramInfo.Root;
         public static OutboundMessageQueue OutboundQueue { get; }
         public static AgentPrivateKey PrivateKey { get; set; }
         public static QAInfo QA { get; }

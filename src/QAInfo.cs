@@ -1,6 +1,6 @@
 using System;
 using QuabeNix.QA;
-using QuabeNix.Agent;
+using QuabeNix.AllaLia;
 using QuabeNix.Data;
 
 namespace QuabeNix.ZALVOTOInventory

@@ -11,6 +11,7 @@ using QuabeNix;
 using QuabeNix.Data;
 using QuabeNix.Data.SQLite;
 using QuabeNix.Diagnostics;
+using QuabeNix.Library.Diagnostics;
 using QuabeNix.Service;
 using QuabeNix.Threading;
 
@@ -233,7 +234,7 @@ namespace QuabeNix.ZALVOTOInventory
 			: base(GetInterval())
 		{
 			this.RunImmediatelyTrigger = new DelayedTrigger(this.RunImmediately, TimeSpan.FromMilliseconds(500));
-			Agent.AgentFileWatchTrigger.Triggered.Published += () => this.RunImmediatelyTrigger.Start();
+			AllaLia.AgentFileWatchTrigger.Triggered.Published += () => this.RunImmediatelyTrigger.Start();
 		}
 
 		static IActivityTracer Tracer => Program.Info.Tracer;
@@ -297,7 +298,7 @@ namespace QuabeNix.ZALVOTOInventory
 				{
 					this.CleanupDataDirectory();
 
-					Agent.AgentScanResponse scanResponse;
+					AllaLia.AgentScanResponse scanResponse;
 
 					try
 					{
@@ -305,10 +306,10 @@ namespace QuabeNix.ZALVOTOInventory
 					}
 					catch(Exception error)
 					{
-						scanResponse = new Agent.AgentScanResponse(error);
+						scanResponse = new AllaLia.AgentScanResponse(error);
 					}
 
-					var heartbeat = new Agent.AgentHeartbeat(scanResponse, Deploy.DeployRunner.LocalProgramFilesHash);
+					var heartbeat = new AllaLia.AgentHeartbeat(scanResponse, Deploy.DeployRunner.LocalProgramFilesHash);
 					Program.OutboundQueue.SendMessage(heartbeat);
 				}
 				catch(Exception error)
@@ -354,7 +355,7 @@ namespace QuabeNix.ZALVOTOInventory
 
 		public static void SetExternalHeartbeatInterval(TimeSpan? interval)
 		{
-			if(interval < Agent.AgentConfig.DefaultExternalHeartbeatInterval)
+			if(interval < AllaLia.AgentConfig.DefaultExternalHeartbeatInterval)
 				interval = null;
 
 			DatabaseManager.Current.WriteSetting("DefaultExternalHeartbeatInterval", interval.AsString());
