@@ -22,6 +22,11 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 			Directory.CreateDirectory(Path.Combine(this.Root, "temp"));
 		}
 
+		/// <summary>
+		/// More environment variables for the programs that this home runs.
+		/// </summary>
+		public readonly System.Collections.Generic.Dictionary<string, string> Variables = new System.Collections.Generic.Dictionary<string, string>();
+
 		public string DataFolder => Path.Combine(this.Root, "QuabeNix", "ZALVOTO Inventory Agent");
 		public string DatabaseFile => Path.Combine(this.DataFolder, "Agent.db");
 		public string LogText => File.Exists(this.LogFile) ? File.ReadAllText(this.LogFile) : "";
@@ -53,6 +58,8 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 			info.EnvironmentVariables["MONO_IOMAP"] = "all";
 			info.EnvironmentVariables["TERM"] = "xterm";
 			info.EnvironmentVariables["PATH"] = Path.Combine(RepositoryFolder, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+			foreach(var variable in this.Variables)
+				info.EnvironmentVariables[variable.Key] = variable.Value;
 			return info;
 		}
 
@@ -75,6 +82,21 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		/// The agent with no arguments on a terminal of its own, where Ctrl+C reaches it.
 		/// </summary>
 		public AgentProcess Start() => new AgentProcess(this.StartInfo("script", $"-qfec \"mono --debug '{AgentFile}'\" /dev/null"));
+
+		/// <summary>
+		/// The server stand-in on a free port, in this home's folder, where it writes agent.Config.xml.
+		/// </summary>
+		public AgentProcess StartServer(out string configFile)
+		{
+			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			configFile = Path.Combine(this.Root, "agent.Config.xml");
+			var server = new AgentProcess(this.StartInfo("mono", $"--debug {Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InventoryServer.exe").SurroundWithQuotes()} {port}"));
+			server.WaitFor("Listening");
+			return server;
+		}
 
 		public string WriteConfig(string fileName, string hostName, int port, Guid agentId, RsaPublicKey key = null)
 		{
@@ -161,6 +183,12 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		/// <summary>
 		/// Answers Mono's console, which asks the terminal for its cursor position, then presses Ctrl+C.
 		/// </summary>
+		public void Type(string line)
+		{
+			this.Process.StandardInput.WriteLine(line);
+			this.Process.StandardInput.Flush();
+		}
+
 		public void CtrlC()
 		{
 			this.Process.StandardInput.Write("\x1b[1;1R");

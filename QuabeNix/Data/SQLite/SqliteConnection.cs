@@ -13,7 +13,6 @@ namespace QuabeNix.Data.SQLite
 	public sealed class SqliteRow
 	{
 		readonly string[] Names;
-		readonly object[] Values;
 
 		internal SqliteRow(IDataRecord record)
 		{
@@ -23,6 +22,8 @@ namespace QuabeNix.Data.SQLite
 		}
 
 		public object this[int index] => this.Values[index];
+
+		public object[] Values { get; }
 
 		public object this[string name]
 		{

@@ -1,0 +1,219 @@
+// Stand-in for the inventory server (and, later, its external relay), for trying the agent on this machine:
+// the net.tcp IAgentProtocolInterface endpoint on 127.0.0.1. It writes the agent's config file, prints every
+// message that it receives, and takes typed commands that queue messages for the agent.
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Xml.Linq;
+using QuabeNix.AllaLia;
+using QuabeNix.Data;
+using QuabeNix.Data.SQLite;
+using QuabeNix.Protocol;
+using QuabeNix.Serialization;
+
+namespace QuabeNix.ZALVOTOInventory.Server
+{
+	static class Program
+	{
+		public static RsaPrivateKey Key;
+		public static readonly ConcurrentQueue<IAgentMessage> Outbox = new ConcurrentQueue<IAgentMessage>();
+		public static string StatusOverride;
+		public static bool ScanStepAnswer = true;
+
+		/// <summary>
+		/// InventoryServer.exe port [config file]: keeps its key in InventoryServer.key.xml in the current folder.
+		/// </summary>
+		static int Main(string[] args)
+		{
+			var port = int.Parse(args[0]);
+			var configFile = args.Length > 1 ? args[1] : "agent.Config.xml";
+			const string keyFile = "InventoryServer.key.xml";
+			Key = File.Exists(keyFile) ? new RsaPrivateKey(XElement.Load(keyFile)) : new RsaPrivateKey();
+			Key.ToXml().Save(keyFile);
+			WriteConfig(configFile, port);
+
+			var binding = ProtocolDefaults.CreateTcpBinding();
+			binding.Security.Mode = SecurityMode.None;
+			using(var host = new ServiceHost(typeof(AgentProtocolService)))
+			{
+				host.AddServiceEndpoint(typeof(IAgentProtocolInterface), binding, $"net.tcp://127.0.0.1:{port}/{nameof(IAgentProtocolInterface)}");
+				host.Open();
+				Console.WriteLine($"Listening on 127.0.0.1:{port}; config written to {Path.GetFullPath(configFile)}");
+				string line;
+				while((line = Console.ReadLine()) != null && line != "quit")
+					Command(line.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries));
+			}
+			return 0;
+		}
+
+		static void WriteConfig(string fileName, int port)
+		{
+			var agentId = File.Exists(fileName) ? XElement.Load(fileName).Element("AgentId")?.Value : null;
+			new XElement("AgentConfig",
+				new XElement("AgentId", agentId ?? Guid.NewGuid().ToString()),
+				new XElement("ServerHostName", "localhost"),
+				new XElement("ServerPort", port),
+				new XElement("ServerPublicKey", Key.PublicKey.ToXml())).Save(fileName);
+		}
+
+		static void Command(string[] words)
+		{
+			switch(words.Length == 0 ? "" : words[0])
+			{
+				case "status":
+					StatusOverride = words[1];
+					break;
+				case "uninstall":
+					Queue(new AgentUninstallRequest());
+					break;
+				case "scan":
+					Queue(new AgentScanRequest(new ComputerScanId(Guid.NewGuid()), ScanFile(words[1].Split(' ')), null));
+					break;
+				case "steps":
+					ScanStepAnswer = bool.Parse(words[1]);
+					break;
+				default:
+					Console.WriteLine("commands: status Internal|External, uninstall, scan <scanner or Setting=Value ...>, steps true|false, quit");
+					return;
+			}
+			Console.WriteLine("OK " + string.Join(" ", words));
+		}
+
+		static void Queue(IAgentMessage message) => Outbox.Enqueue(message);
+
+		/// <summary>
+		/// A new scan file, gzipped, that names the scanners to run and holds the settings given as Name=Value;
+		/// with no scanner named, it has no Scanners table.
+		/// </summary>
+		static byte[] ScanFile(string[] words)
+		{
+			var fileName = Path.GetTempFileName();
+			using(var connection = SqliteConnection.OpenFile(fileName))
+			{
+				connection.Schema.CreateTable("Settings", null, "Name", "Value");
+				foreach(var word in words)
+				{
+					if(word.Contains("="))
+						connection.Insert("Settings", "Name, Value", word.SubstringBefore("="), word.SubstringAfter("="));
+					else
+					{
+						connection.Schema.CreateTable("Scanners", "ScannerId", "Name", "Error");
+						connection.Insert("Scanners", "Name", word);
+					}
+				}
+			}
+			var data = Compression.CompressToGzip(File.ReadAllBytes(fileName));
+			File.Delete(fileName);
+			return data;
+		}
+
+		/// <summary>
+		/// The message, and for a scan response each row of its scan file's tables.
+		/// </summary>
+		public static void Print(IAgentMessage message)
+		{
+			Console.WriteLine($"Message {message}");
+			var scan = message as AgentScanResponse ?? (message as AgentHeartbeat)?.Scan;
+			if(scan?.Data == null)
+				return;
+			var fileName = Path.GetTempFileName();
+			try
+			{
+				Compression.DecompressFileFromGzipBytes(scan.Data, fileName);
+				using(var connection = SqliteConnection.OpenFile(fileName, canCreate: false))
+				{
+					foreach(var table in connection.Query("select name from sqlite_master where type = 'table' and name not like 'sqlite%'"))
+					{
+						foreach(var row in connection.Query($"select * from {table[0]}"))
+							Console.WriteLine($"  {table[0]}: {string.Join(" | ", row.Values)}");
+					}
+				}
+			}
+			catch(Exception error)
+			{
+				Console.WriteLine($"  scan file unreadable: {error.Message}");
+			}
+			File.Delete(fileName);
+		}
+	}
+
+	/// <summary>
+	/// One agent's connection: Connect proves both keys, then each message is decrypted, printed and answered.
+	/// </summary>
+	[ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple)]
+	sealed class AgentProtocolService : IAgentProtocolInterface
+	{
+		RsaPublicKey AgentKey;
+
+		static string Header(string name)
+		{
+			var headers = OperationContext.Current.IncomingMessageHeaders;
+			var index = headers.FindHeader(name, AgentProtocolInterface.NamespaceUri);
+			return index < 0 ? null : headers.GetHeader<string>(index);
+		}
+
+		static void Reply(string name, string value)
+		{
+			OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader(name, AgentProtocolInterface.NamespaceUri, value));
+		}
+
+		public int Connect(int clientProtocolVersion)
+		{
+			this.AgentKey = new RsaPublicKey(Header(Headers.PublicKey).AsXElement());
+			Reply(Headers.Version, Header(Headers.Version));
+			var requestId = Guid.NewGuid().ToByteArray();
+			Reply(Headers.RequestId, this.AgentKey.EncryptKey(requestId).Base64Encode());
+			Reply(Headers.Signature, Program.Key.Sign(requestId).Base64Encode());
+			bool proven;
+			try
+			{
+				var agentRequestId = Program.Key.DecryptKey(Header(Headers.RequestId).Base64Decode());
+				proven = this.AgentKey.VerifySignature(agentRequestId, Header(Headers.Signature).Base64Decode());
+			}
+			catch(Exception)
+			{
+				proven = false;
+			}
+			Console.WriteLine($"Connect {Header(Headers.ClientId)} version {Header(Headers.Version)} protocol {clientProtocolVersion}: {(proven ? "proven" : "refused")}");
+			if(!proven)
+			{
+				this.AgentKey = null;
+				Reply(Headers.Error, new Streamer().Serialize(new ProtocolError(new UnauthorizedAccessException("The agent's request is not signed for this server"))).Base64Encode());
+			}
+			return clientProtocolVersion;
+		}
+
+		public Stream GetInstaller()
+		{
+			throw new NotSupportedException();
+		}
+
+		public bool SendScanStep(ComputerScanId scanId, string step)
+		{
+			Console.WriteLine($"Scan step {scanId}: {step}");
+			return Program.ScanStepAnswer;
+		}
+
+		public string ExecuteIntegration(string input)
+		{
+			throw new NotSupportedException();
+		}
+
+		public byte[] SendMessage(byte[] data)
+		{
+			if(data == null)
+			{
+				Reply("StatusOverride", Program.StatusOverride ?? Header("StatusOverride"));
+				return null;
+			}
+			if(this.AgentKey == null)
+				return null;
+			var streamer = new Streamer();
+			var message = streamer.Deserialize<IAgentMessage>(Program.Key.Decrypt(data));
+			Program.Print(message);
+			return Program.Outbox.TryDequeue(out var next) ? this.AgentKey.Encrypt(streamer.Serialize(next)) : null;
+		}
+	}
+}

@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using QuabeNix.Data;
+using Xunit;
+
+namespace QuabeNix.ZALVOTOInventory.Tests
+{
+	/// <summary>
+	/// The agent with the inventory server stand-in over net.tcp.
+	/// </summary>
+	public class ServerTests
+	{
+		[Fact]
+		public void StartMessageAndHeartbeatReachTheServer()
+		{
+			using(var home = new AgentHome())
+			using(var server = home.StartServer(out var config))
+			{
+				home.Run($"/config {config}");
+				using(var agent = home.Start())
+				{
+					server.WaitFor("Message AgentStartStopDetails Starting");
+					server.WaitFor("Message AgentHeartbeat");
+				}
+				Assert.Contains(": proven", server.Output);
+			}
+		}
+
+		[Fact]
+		public void AMessageQueuedOnTheServerReachesTheAgent()
+		{
+			using(var home = new AgentHome())
+			using(var server = home.StartServer(out var config))
+			{
+				home.Run($"/config {config}");
+				server.Type("uninstall");
+				server.WaitFor("OK uninstall");
+				using(var agent = home.Start())
+					AgentHome.WaitUntil(() => home.LogText.Contains("Inbound Message AgentUninstallRequest"));
+			}
+		}
+
+		[Fact]
+		public void OfflineMessagesAreSentOldestFirstOnceTheServerIsBack()
+		{
+			using(var home = new AgentHome())
+			{
+				home.Run($"/config {home.WriteConfig("offline.xml", "inventory.invalid", 9400, Guid.NewGuid())}");
+				using(var connection = Data.SQLite.SqliteConnection.OpenFile(home.DatabaseFile))
+					connection.Insert("Settings", "Name, Value", "LastBootUpTime", "2001-01-01T00:00:00.0000000Z");
+				using(var agent = home.Start())
+					AgentHome.WaitUntil(() => home.Query("select count(*) from OfflineMessages") == "2");
+
+				using(var server = home.StartServer(out var config))
+				{
+					home.Run($"/config {config}");
+					using(var agent = home.Start())
+					{
+						AgentHome.WaitUntil(() => home.Query("select count(*) from OfflineMessages") == "0");
+						server.WaitFor("Message AgentHeartbeat");
+					}
+					Assert.Matches(new Regex("Message AgentStartStopDetails Starting.*Message SystemBootDetails Boot.*Message AgentStartStopDetails Starting", RegexOptions.Singleline), server.Output);
+					Assert.Null(home.Setting("IsExternalError"));
+				}
+			}
+		}
+
+		[Fact]
+		public void AServerWithAnotherKeyIsRefusedAndTheAgentTurnsExternal()
+		{
+			using(var home = new AgentHome())
+			using(var server = home.StartServer(out var config))
+			{
+				var port = Regex.Match(File.ReadAllText(config), "<ServerPort>(\\d+)<").Groups[1].Value;
+				home.Run($"/config {home.WriteConfig("other.xml", "localhost", int.Parse(port), Guid.NewGuid(), new RsaPrivateKey().PublicKey)}");
+				using(var agent = home.Start())
+					AgentHome.WaitUntil(() => home.Setting("IsExternalError") != null);
+				Assert.Contains("AgentPublicKeyException", home.Setting("IsExternalError"));
+				Assert.Equal("True", home.Setting("IsExternal"));
+				Assert.Contains(": refused", server.Output);
+			}
+		}
+
+		[Fact]
+		public void InQAModeTheServersExternalStatusTurnsTheAgentExternal()
+		{
+			using(var home = new AgentHome())
+			using(var server = home.StartServer(out var config))
+			{
+				home.Variables["QUABENIX_QA_MODE"] = "1";
+				home.Run($"/config {config}");
+				server.Type("status External");
+				server.WaitFor("OK status");
+				using(var agent = home.Start())
+					AgentHome.WaitUntil(() => home.Setting("IsExternalError") != null);
+				Assert.Contains("QAMode", home.Setting("IsExternalError"));
+			}
+		}
+	}
+}
