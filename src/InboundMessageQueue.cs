@@ -85,7 +85,7 @@ case DeployRunnerProgramFiles updateProgramFiles:
 DeployRunner.UpdateRunnerProgramFiles(updateProgramFiles);
 break;
 case AgentUninstallRequest request:
-Program.UninstallAgent(request);
+Program.OutboundQueue.SendMessage(Program.UninstallAgent(request));
 break;
 }
 }

@@ -402,7 +402,7 @@ namespace QuabeNix.ZALVOTOInventory
 
                     var programPath = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
-                        $@"{AppInfo.Entry.CompanyName}\{AppInfo.Entry.ProductName} Debug");
+                        AppInfo.Entry.CompanyName, $"{AppInfo.Entry.ProductName} Debug");
                     if (args.Length > 1)
                     {
                         Directory.CreateDirectory(programPath);

@@ -21,6 +21,7 @@ namespace QuabeNix.ZALVOTOInventory.Server
 		public static readonly ConcurrentQueue<IAgentMessage> Outbox = new ConcurrentQueue<IAgentMessage>();
 		public static string StatusOverride;
 		public static bool ScanStepAnswer = true;
+		public static string Version;
 
 		/// <summary>
 		/// InventoryServer.exe port [config file]: keeps its key in InventoryServer.key.xml in the current folder.
@@ -71,11 +72,14 @@ namespace QuabeNix.ZALVOTOInventory.Server
 				case "scan":
 					Queue(new AgentScanRequest(new ComputerScanId(Guid.NewGuid()), ScanFile(words[1].Split(' ')), null));
 					break;
+				case "version":
+					Version = words[1];
+					break;
 				case "steps":
 					ScanStepAnswer = bool.Parse(words[1]);
 					break;
 				default:
-					Console.WriteLine("commands: status Internal|External, uninstall, scan <scanner or Setting=Value ...>, steps true|false, quit");
+					Console.WriteLine("commands: status Internal|External, uninstall, scan <scanner or Setting=Value ...>, steps true|false, version <agent version>, quit");
 					return;
 			}
 			Console.WriteLine("OK " + string.Join(" ", words));
@@ -162,7 +166,7 @@ namespace QuabeNix.ZALVOTOInventory.Server
 		public int Connect(int clientProtocolVersion)
 		{
 			this.AgentKey = new RsaPublicKey(Header(Headers.PublicKey).AsXElement());
-			Reply(Headers.Version, Header(Headers.Version));
+			Reply(Headers.Version, Program.Version ?? Header(Headers.Version));
 			var requestId = Guid.NewGuid().ToByteArray();
 			Reply(Headers.RequestId, this.AgentKey.EncryptKey(requestId).Base64Encode());
 			Reply(Headers.Signature, Program.Key.Sign(requestId).Base64Encode());
@@ -187,7 +191,8 @@ namespace QuabeNix.ZALVOTOInventory.Server
 
 		public Stream GetInstaller()
 		{
-			throw new NotSupportedException();
+			Console.WriteLine("GetInstaller");
+			return File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AgentInstaller.exe"));
 		}
 
 		public bool SendScanStep(ComputerScanId scanId, string step)
