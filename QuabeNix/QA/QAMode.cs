@@ -3,7 +3,7 @@ using System;
 namespace QuabeNix.QA
 {
 	/// <summary>
-	/// Settings of QA mode (QUABENIX_QA_MODE=1): the agent's status override, and the debug sites running
+	/// Settings of QA mode (QUABENIX_QA_MODE=1): the agent's status override (Internal unless set), and the debug sites running
 	/// on this machine (QUABENIX_DEBUG_SITES, a comma-separated list of names).
 	/// </summary>
 	public static class QAMode
@@ -12,7 +12,7 @@ namespace QuabeNix.QA
 		{
 			public static class Agent
 			{
-				public static string StatusOverride { get; set; } = Environment.GetEnvironmentVariable("QUABENIX_QA_STATUS_OVERRIDE");
+				public static string StatusOverride { get; set; } = Environment.GetEnvironmentVariable("QUABENIX_QA_STATUS_OVERRIDE") ?? "Internal";
 			}
 		}
 

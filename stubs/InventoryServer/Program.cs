@@ -1,9 +1,11 @@
-// Stand-in for the inventory server (and, later, its external relay), for trying the agent on this machine:
-// the net.tcp IAgentProtocolInterface endpoint on 127.0.0.1. It writes the agent's config file, prints every
+// Stand-in for the inventory server and its external relay, for trying the agent on this machine: the net.tcp
+// IAgentProtocolInterface endpoint on 127.0.0.1, and the relay at http://localhost:5555/. It writes the agent's config file, prints every
 // message that it receives, and takes typed commands that queue messages for the agent.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Net;
+using System.Threading;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Xml.Linq;
@@ -22,6 +24,8 @@ namespace QuabeNix.ZALVOTOInventory.Server
 		public static string StatusOverride;
 		public static bool ScanStepAnswer = true;
 		public static string Version;
+		static string HeartbeatInterval;
+		static bool RelayPageNotFound;
 
 		/// <summary>
 		/// InventoryServer.exe port [config file]: keeps its key in InventoryServer.key.xml in the current folder.
@@ -41,6 +45,7 @@ namespace QuabeNix.ZALVOTOInventory.Server
 			{
 				host.AddServiceEndpoint(typeof(IAgentProtocolInterface), binding, $"net.tcp://127.0.0.1:{port}/{nameof(IAgentProtocolInterface)}");
 				host.Open();
+				StartRelay();
 				Console.WriteLine($"Listening on 127.0.0.1:{port}; config written to {Path.GetFullPath(configFile)}");
 				string line;
 				while((line = Console.ReadLine()) != null && line != "quit")
@@ -75,17 +80,79 @@ namespace QuabeNix.ZALVOTOInventory.Server
 				case "version":
 					Version = words[1];
 					break;
+				case "interval":
+					HeartbeatInterval = words[1];
+					break;
+				case "notfound":
+					RelayPageNotFound = bool.Parse(words[1]);
+					break;
 				case "steps":
 					ScanStepAnswer = bool.Parse(words[1]);
 					break;
 				default:
-					Console.WriteLine("commands: status Internal|External, uninstall, scan <scanner or Setting=Value ...>, steps true|false, version <agent version>, quit");
+					Console.WriteLine("commands: status Internal|External, uninstall, scan <scanner or Setting=Value ...>, steps true|false, version <agent version>, interval <relay heartbeat interval>, notfound true|false, quit");
 					return;
 			}
 			Console.WriteLine("OK " + string.Join(" ", words));
 		}
 
 		static void Queue(IAgentMessage message) => Outbox.Enqueue(message);
+
+		/// <summary>
+		/// The relay: a posted message is decrypted and printed, and answered with the next queued message, encrypted
+		/// to the agent's key, and the heartbeat interval set; anything else, or any page while notfound is set, is not found.
+		/// </summary>
+		static void StartRelay()
+		{
+			var listener = new HttpListener();
+			listener.Prefixes.Add("http://localhost:5555/");
+			try
+			{
+				listener.Start();
+			}
+			catch(Exception error)
+			{
+				Console.WriteLine($"Relay not started: {error.Message}");
+				return;
+			}
+			Console.WriteLine("Relay on http://localhost:5555/");
+			new Thread(() =>
+			{
+				while(true)
+				{
+					var context = listener.GetContext();
+					try
+					{
+						Relay(context.Request, context.Response);
+					}
+					catch(Exception error)
+					{
+						Console.WriteLine($"Relay error: {error.Message}");
+						context.Response.StatusCode = 500;
+					}
+					context.Response.Close();
+				}
+			}) { IsBackground = true }.Start();
+		}
+
+		static void Relay(HttpListenerRequest request, HttpListenerResponse response)
+		{
+			if(RelayPageNotFound || request.HttpMethod != "POST")
+			{
+				Console.WriteLine($"Relay page not found: {request.Url}");
+				response.StatusCode = 404;
+				return;
+			}
+			var streamer = new Streamer();
+			Print(streamer.Deserialize<IAgentMessage>(Key.Decrypt(request.InputStream.ReadToEnd())), "Relay ");
+			if(HeartbeatInterval != null)
+				response.Headers[Headers.HeartbeatInterval] = HeartbeatInterval;
+			if(Outbox.TryDequeue(out var next))
+			{
+				var data = new RsaPublicKey(request.Headers[Headers.PublicKey].AsXElement()).Encrypt(streamer.Serialize(next));
+				response.OutputStream.Write(data, 0, data.Length);
+			}
+		}
 
 		/// <summary>
 		/// A new scan file, gzipped, that names the scanners to run and holds the settings given as Name=Value;
@@ -116,9 +183,9 @@ namespace QuabeNix.ZALVOTOInventory.Server
 		/// <summary>
 		/// The message, and for a scan response each row of its scan file's tables.
 		/// </summary>
-		public static void Print(IAgentMessage message)
+		public static void Print(IAgentMessage message, string source = "")
 		{
-			Console.WriteLine($"Message {message}");
+			Console.WriteLine($"{source}Message {message}");
 			var scan = message as AgentScanResponse ?? (message as AgentHeartbeat)?.Scan;
 			if(scan?.Data == null)
 				return;
@@ -210,7 +277,9 @@ namespace QuabeNix.ZALVOTOInventory.Server
 		{
 			if(data == null)
 			{
-				Reply("StatusOverride", Program.StatusOverride ?? Header("StatusOverride"));
+				var status = Program.StatusOverride ?? Header("StatusOverride");
+				if(status != null)
+					Reply("StatusOverride", status);
 				return null;
 			}
 			if(this.AgentKey == null)
