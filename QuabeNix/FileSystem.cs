@@ -98,9 +98,15 @@ namespace QuabeNix
 			DecompressFileFromGzipBytes(File.ReadAllBytes(sourceFileName), fileName);
 		}
 
+		/// <summary>
+		/// Expands every file of the CAB into the folder with Windows' expand.exe.
+		/// </summary>
 		public static void DecompressAllFilesFromCab(string cabFile, string folder)
 		{
-			throw new NotImplementedException("Deploy with agent: runner program files, the AppDomain session and the deploy runner stand-in");
+			var expand = new Diagnostics.Executable("expand.exe", $"{cabFile.SurroundWithQuotes()} -F:* {folder.SurroundWithQuotes()}") { Timeout = 600 };
+			expand.Run();
+			if(expand.ExitCode != 0)
+				throw new IOException($"expand.exe failed ({expand.ExitCode}): {expand.AllData}");
 		}
 	}
 }

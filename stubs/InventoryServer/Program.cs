@@ -3,8 +3,10 @@
 // message that it receives, and takes typed commands that queue messages for the agent.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -26,6 +28,7 @@ namespace QuabeNix.ZALVOTOInventory.Server
 		public static string Version;
 		static string HeartbeatInterval;
 		static bool RelayPageNotFound;
+		static string DeployCab;
 
 		/// <summary>
 		/// InventoryServer.exe port [config file]: keeps its key in InventoryServer.key.xml in the current folder.
@@ -41,10 +44,15 @@ namespace QuabeNix.ZALVOTOInventory.Server
 
 			var binding = ProtocolDefaults.CreateTcpBinding();
 			binding.Security.Mode = SecurityMode.None;
-			using(var host = new ServiceHost(typeof(AgentProtocolService)))
+			using(var host = new ServiceHost(new AgentProtocolService()))
 			{
 				host.AddServiceEndpoint(typeof(IAgentProtocolInterface), binding, $"net.tcp://127.0.0.1:{port}/{nameof(IAgentProtocolInterface)}");
 				host.Open();
+				// One call first, on a thread of its own (Mono's client leaves a transaction scope on its thread): Mono's
+				// service host fails calls that open its instance at the same time.
+				var warmUp = new Thread(() => new ChannelFactory<IAgentProtocolInterface>(binding, host.Description.Endpoints[0].Address).CreateChannel().SendMessage(null));
+				warmUp.Start();
+				warmUp.Join();
 				StartRelay();
 				Console.WriteLine($"Listening on 127.0.0.1:{port}; config written to {Path.GetFullPath(configFile)}");
 				string line;
@@ -80,6 +88,20 @@ namespace QuabeNix.ZALVOTOInventory.Server
 				case "version":
 					Version = words[1];
 					break;
+				case "deployfiles":
+					Queue(new DeployRunnerProgramFiles(new DirectoryInfo(words[1])));
+					break;
+				case "deployfile":
+					var file = words[1].Split(new[] { ' ' }, 2);
+					Queue(new DeployRunnerProgramFiles(1, new Dictionary<string, byte[]> { [file[0]] = Compression.CompressToGzip(file[1].Utf8Encode()) }));
+					break;
+				case "deploycab":
+					DeployCab = Path.GetFullPath(words[1]);
+					Queue(new DeployRunnerProgramFiles(2, null));
+					break;
+				case "deploy":
+					Queue(new DeployWithAgentRequest(words[1].Utf8Encode()));
+					break;
 				case "interval":
 					HeartbeatInterval = words[1];
 					break;
@@ -90,7 +112,7 @@ namespace QuabeNix.ZALVOTOInventory.Server
 					ScanStepAnswer = bool.Parse(words[1]);
 					break;
 				default:
-					Console.WriteLine("commands: status Internal|External, uninstall, scan <scanner or Setting=Value ...>, steps true|false, version <agent version>, interval <relay heartbeat interval>, notfound true|false, quit");
+					Console.WriteLine("commands: status Internal|External, uninstall, deployfiles <folder>, deployfile <name> <text>, deploycab <cab>, deploy <request>, scan <scanner or Setting=Value ...>, steps true|false, version <agent version>, interval <relay heartbeat interval>, notfound true|false, quit");
 					return;
 			}
 			Console.WriteLine("OK " + string.Join(" ", words));
@@ -137,6 +159,14 @@ namespace QuabeNix.ZALVOTOInventory.Server
 
 		static void Relay(HttpListenerRequest request, HttpListenerResponse response)
 		{
+			Console.WriteLine($"Relay {request.HttpMethod} {request.Url.PathAndQuery}");
+			var answer = request.Url.AbsolutePath == "/deployfiles" ? "http://localhost:5555/deploy.cab".Utf8Encode()
+				: request.Url.AbsolutePath == "/deploy.cab" && DeployCab != null ? File.ReadAllBytes(DeployCab) : null;
+			if(answer != null && !RelayPageNotFound)
+			{
+				response.OutputStream.Write(answer, 0, answer.Length);
+				return;
+			}
 			if(RelayPageNotFound || request.HttpMethod != "POST")
 			{
 				Console.WriteLine($"Relay page not found: {request.Url}");
@@ -186,6 +216,8 @@ namespace QuabeNix.ZALVOTOInventory.Server
 		public static void Print(IAgentMessage message, string source = "")
 		{
 			Console.WriteLine($"{source}Message {message}");
+			if(message is DeployWithAgentResponse deployed)
+				Console.WriteLine("  " + Encoding.UTF8.GetString(deployed.Data));
 			var scan = message as AgentScanResponse ?? (message as AgentHeartbeat)?.Scan;
 			if(scan?.Data == null)
 				return;
@@ -213,10 +245,17 @@ namespace QuabeNix.ZALVOTOInventory.Server
 	/// <summary>
 	/// One agent's connection: Connect proves both keys, then each message is decrypted, printed and answered.
 	/// </summary>
-	[ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple)]
+	[ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
 	sealed class AgentProtocolService : IAgentProtocolInterface
 	{
-		RsaPublicKey AgentKey;
+		// Each connection's agent key, by session; Mono's per-session instances break when sessions open at once.
+		readonly ConcurrentDictionary<string, RsaPublicKey> AgentKeys = new ConcurrentDictionary<string, RsaPublicKey>();
+
+		RsaPublicKey AgentKey
+		{
+			get { return this.AgentKeys.TryGetValue(OperationContext.Current.SessionId, out var key) ? key : null; }
+			set { this.AgentKeys[OperationContext.Current.SessionId] = value; }
+		}
 
 		static string Header(string name)
 		{
@@ -270,7 +309,9 @@ namespace QuabeNix.ZALVOTOInventory.Server
 
 		public string ExecuteIntegration(string input)
 		{
-			throw new NotSupportedException();
+			Console.WriteLine($"Integration {input}");
+			var question = (TransferMap)TransferFormat.Json.Parse(input);
+			return new TransferMap { ["Answer"] = new TransferValue("approved " + question["Request"].AsString()) }.AsJson;
 		}
 
 		public byte[] SendMessage(byte[] data)
