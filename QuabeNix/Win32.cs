@@ -15,28 +15,8 @@ namespace QuabeNix
 
 		public enum WTS_INFO_CLASS
 		{
-			WTSInitialProgram,
-			WTSApplicationName,
-			WTSWorkingDirectory,
-			WTSOEMId,
-			WTSSessionId,
-			WTSUserName,
-			WTSWinStationName,
-			WTSDomainName,
-		}
-
-		public enum WTS_CONNECTSTATE_CLASS
-		{
-			WTSActive,
-			WTSConnected,
-			WTSConnectQuery,
-			WTSShadow,
-			WTSDisconnected,
-			WTSIdle,
-			WTSListen,
-			WTSReset,
-			WTSDown,
-			WTSInit,
+			WTSUserName = 5,
+			WTSDomainName = 7,
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
@@ -45,7 +25,7 @@ namespace QuabeNix
 			public uint SessionId;
 			[MarshalAs(UnmanagedType.LPStr)]
 			public string pWinStationName;
-			public WTS_CONNECTSTATE_CLASS State;
+			public int State;
 		}
 
 		[DllImport("wtsapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]

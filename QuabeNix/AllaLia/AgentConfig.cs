@@ -36,15 +36,6 @@ namespace QuabeNix.AllaLia
 		public RsaPublicKey ServerPublicKey { get; set; }
 
 		public bool IsValid => this.ServerHostName.IsNotEmpty() && this.ServerPort > 0 && this.ServerPort < 65536 && this.ServerPublicKey != null;
-
-		public XElement ToXml()
-		{
-			return new XElement(nameof(AgentConfig),
-				new XElement(nameof(this.AgentId), this.AgentId),
-				new XElement(nameof(this.ServerHostName), this.ServerHostName),
-				new XElement(nameof(this.ServerPort), this.ServerPort),
-				new XElement(nameof(this.ServerPublicKey), this.ServerPublicKey?.ToXml()));
-		}
 	}
 
 	/// <summary>

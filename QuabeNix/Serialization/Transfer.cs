@@ -108,8 +108,6 @@ namespace QuabeNix.Serialization
 			set { this.Items[name] = value; }
 		}
 
-		public IEnumerable<string> Keys => this.Items.Keys;
-
 		internal override JToken ToToken()
 		{
 			var result = new JObject();

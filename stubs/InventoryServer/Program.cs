@@ -122,7 +122,7 @@ namespace QuabeNix.ZALVOTOInventory.Server
 
 		/// <summary>
 		/// The relay: a posted message is decrypted and printed, and answered with the next queued message, encrypted
-		/// to the agent's key, and the heartbeat interval set; anything else, or any page while notfound is set, is not found.
+		/// to the agent's key, and the heartbeat interval set, or, once a version is set, with the installer; anything else, or any page while notfound is set, is not found.
 		/// </summary>
 		static void StartRelay()
 		{
@@ -175,6 +175,13 @@ namespace QuabeNix.ZALVOTOInventory.Server
 			}
 			var streamer = new Streamer();
 			Print(streamer.Deserialize<IAgentMessage>(Key.Decrypt(request.InputStream.ReadToEnd())), "Relay ");
+			if(Version != null)
+			{
+				response.ContentType = "AgentInstaller.exe";
+				answer = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AgentInstaller.exe"));
+				response.OutputStream.Write(answer, 0, answer.Length);
+				return;
+			}
 			if(HeartbeatInterval != null)
 				response.Headers[Headers.HeartbeatInterval] = HeartbeatInterval;
 			if(Outbox.TryDequeue(out var next))

@@ -85,5 +85,18 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 				Assert.DoesNotContain("ERROR", home.LogText);
 			}
 		}
+
+		[Fact]
+		public void AnInstallerFromTheRelayIsRun()
+		{
+			using(var home = ExternalHome(out var server, out _, "version 99.0.0.0"))
+			using(server)
+			using(var agent = home.Start())
+			{
+				var log = Path.Combine(home.Root, "temp", "AllaLiaInstaller.log");
+				AgentHome.WaitUntil(() => File.Exists(log));
+				Assert.Contains("AgentInstaller ran with: /s", File.ReadAllText(log));
+			}
+		}
 	}
 }
