@@ -98,6 +98,18 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 			return server;
 		}
 
+		/// <summary>
+		/// The server stand-in, with the agent configured from its file and the commands typed, each answered.
+		/// </summary>
+		public AgentProcess ConfiguredServer(params string[] commands)
+		{
+			var server = this.StartServer(out var config);
+			this.Run($"/config {config}");
+			foreach(var command in commands)
+				server.Command(command);
+			return server;
+		}
+
 		public string WriteConfig(string fileName, string hostName, int port, Guid agentId, RsaPublicKey key = null)
 		{
 			key = key ?? new RsaPrivateKey().PublicKey;
@@ -187,6 +199,12 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		{
 			this.Process.StandardInput.WriteLine(line);
 			this.Process.StandardInput.Flush();
+		}
+
+		public void Command(string line)
+		{
+			this.Type(line);
+			this.WaitFor("OK " + line);
 		}
 
 		public void CtrlC()

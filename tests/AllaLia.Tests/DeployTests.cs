@@ -23,19 +23,15 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		public void ProgramFilesAreWrittenInsideTheDeployFolderAndRunRequests()
 		{
 			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
 			{
 				var runner = RunnerFolder(home, "runner");
-				home.Run($"/config {config}");
-				foreach(var command in new[] { $"deployfiles {runner}", "deployfile ../outside.txt text", "deploy notepad" })
-					server.Type(command);
-				server.WaitFor("OK deploy notepad");
+				using(var server = home.ConfiguredServer($"deployfiles {runner}", "deployfile ../outside.txt text", "deploy notepad"))
 				using(var agent = home.Start())
 				{
 					server.WaitFor($"Message AgentHeartbeat Hash: {new DeployRunnerProgramFiles(new DirectoryInfo(runner)).Hash} Scan: \n");
 					server.WaitFor("Deployed notepad: {\"Answer\":\"approved notepad\"}");
+					Assert.Contains("Integration {\"Request\":\"notepad\"}", server.Output);
 				}
-				Assert.Contains("Integration {\"Request\":\"notepad\"}", server.Output);
 				Assert.Equal("runner", File.ReadAllText(Path.Combine(home.DataFolder, "Deploy", "readme.txt")));
 				Assert.False(File.Exists(Path.Combine(home.DataFolder, "outside.txt")));
 			}
@@ -45,9 +41,8 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		public void ARequestLeftInTheDataFolderRunsAtTheNextStart()
 		{
 			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
+			using(var server = home.ConfiguredServer())
 			{
-				home.Run($"/config {config}");
 				var deploy = Path.Combine(home.DataFolder, "Deploy");
 				foreach(var file in Directory.GetFiles(RunnerFolder(home, "runner")))
 					File.Copy(file, Path.Combine(deploy, Path.GetFileName(file)));
@@ -67,19 +62,18 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		public void ProgramFilesWithoutFilesAreDownloadedAsACab()
 		{
 			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
 			{
 				home.Variables["QUABENIX_QA_MODE"] = "1";
 				home.Variables["QUABENIX_DEBUG_SITES"] = "Agent";
 				var runner = DeployTests.RunnerFolder(home, "from the cab");
 				var cab = Path.Combine(home.Root, "runner.cab");
 				Process.Start(new ProcessStartInfo("gcab", $"-c -n {cab} ZALVOTODeployService.exe readme.txt") { WorkingDirectory = runner, UseShellExecute = false }).WaitForExit();
-				home.Run($"/config {config}");
-				server.Type($"deploycab {cab}");
-				server.WaitFor("OK deploycab");
-				using(var agent = home.Start())
-					server.WaitFor($"Message AgentHeartbeat Hash: {new DeployRunnerProgramFiles(new DirectoryInfo(runner)).Hash} Scan: \n");
-				Assert.Contains("Relay GET /deployfiles?version=2", server.Output);
+				using(var server = home.ConfiguredServer($"deploycab {cab}"))
+				{
+					using(var agent = home.Start())
+						server.WaitFor($"Message AgentHeartbeat Hash: {new DeployRunnerProgramFiles(new DirectoryInfo(runner)).Hash} Scan: \n");
+					Assert.Contains("Relay GET /deployfiles?version=2", server.Output);
+				}
 				Assert.Equal("from the cab", File.ReadAllText(Path.Combine(home.DataFolder, "Deploy", "readme.txt")));
 			}
 		}

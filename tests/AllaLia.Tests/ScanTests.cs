@@ -14,14 +14,8 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		static string RunUntil(string text, params string[] commands)
 		{
 			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
+			using(var server = home.ConfiguredServer(commands))
 			{
-				home.Run($"/config {config}");
-				foreach(var command in commands)
-				{
-					server.Type(command);
-					server.WaitFor("OK " + command);
-				}
 				using(var agent = home.Start())
 				{
 					server.WaitFor(text, 120);
@@ -36,14 +30,13 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		public void EachHeartbeatCarriesAScanAndTheNamesFoundLastAreReused()
 		{
 			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
+			using(var server = home.ConfiguredServer())
 			{
-				home.Run($"/config {config}");
 				using(var agent = home.Start())
 				{
 					server.WaitFor("Message AgentHeartbeat");
 					server.WaitFor("NetworkAdapters: lo");
-					File.Copy(config, Path.Combine(home.DataFolder, "Again.Config.xml"));
+					File.Copy(Path.Combine(home.Root, "agent.Config.xml"), Path.Combine(home.DataFolder, "Again.Config.xml"));
 					server.WaitFor("Settings: CurrentUser");
 				}
 				var second = server.Output.Substring(server.Output.LastIndexOf("Message AgentHeartbeat"));
@@ -75,14 +68,9 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		public void AScannerPastItsTimeIsStopped()
 		{
 			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
-			{
-				home.Run($"/config {config}");
-				server.Type("scan Computer ScanTimeoutMinutes=1 ScanDelaySeconds=600");
-				server.WaitFor("OK scan");
-				using(var agent = home.Start())
-					server.WaitFor("Scanner exceeded the time to complete", 150);
-			}
+			using(var server = home.ConfiguredServer("scan Computer ScanTimeoutMinutes=1 ScanDelaySeconds=600"))
+			using(var agent = home.Start())
+				server.WaitFor("Scanner exceeded the time to complete", 150);
 		}
 	}
 }

@@ -15,29 +15,14 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		public void StartMessageAndHeartbeatReachTheServer()
 		{
 			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
+			using(var server = home.ConfiguredServer())
 			{
-				home.Run($"/config {config}");
 				using(var agent = home.Start())
 				{
 					server.WaitFor("Message AgentStartStopDetails Starting");
 					server.WaitFor("Message AgentHeartbeat");
 				}
 				Assert.Contains(": proven", server.Output);
-			}
-		}
-
-		[Fact]
-		public void AMessageQueuedOnTheServerReachesTheAgent()
-		{
-			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
-			{
-				home.Run($"/config {config}");
-				server.Type("uninstall");
-				server.WaitFor("OK uninstall");
-				using(var agent = home.Start())
-					AgentHome.WaitUntil(() => home.LogText.Contains("Inbound Message AgentUninstallRequest"));
 			}
 		}
 
@@ -86,12 +71,9 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		public void InQAModeTheServersExternalStatusTurnsTheAgentExternal()
 		{
 			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
 			{
 				home.Variables["QUABENIX_QA_MODE"] = "1";
-				home.Run($"/config {config}");
-				server.Type("status External");
-				server.WaitFor("OK status");
+				using(var server = home.ConfiguredServer("status External"))
 				using(var agent = home.Start())
 					AgentHome.WaitUntil(() => home.Setting("IsExternalError") != null);
 				Assert.Contains("QAMode", home.Setting("IsExternalError"));

@@ -85,14 +85,11 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		}
 
 		[Fact]
-		public void AnUninstallRequestForAnAgentNotInstalledIsAnsweredSo()
+		public void AnUninstallRequestQueuedOnTheServerIsAnsweredNotInstalled()
 		{
 			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
+			using(var server = home.ConfiguredServer("uninstall"))
 			{
-				home.Run($"/config {config}");
-				server.Type("uninstall");
-				server.WaitFor("OK uninstall");
 				using(var agent = home.Start())
 					server.WaitFor("Message AgentUninstallResponse ZALVOTO Inventory Agent is not installed");
 				Assert.False(File.Exists(Path.Combine(home.Root, "temp", "msiexec.log")));
@@ -103,11 +100,8 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		public void AnotherServerVersionRunsTheServersInstaller()
 		{
 			using(var home = new AgentHome())
-			using(var server = home.StartServer(out var config))
+			using(var server = home.ConfiguredServer("version 99.0.0.0"))
 			{
-				home.Run($"/config {config}");
-				server.Type("version 99.0.0.0");
-				server.WaitFor("OK version");
 				using(var agent = home.Start())
 					AgentHome.WaitUntil(() => home.LogText.Contains("Agent installer failed to finish"));
 				Assert.Contains("AgentInstaller ran with: /s", File.ReadAllText(Path.Combine(home.Root, "temp", "AllaLiaInstaller.log")));
