@@ -45,14 +45,18 @@ namespace QuabeNix
 		{
 			get
 			{
-				var root = Environment.GetEnvironmentVariable("ProgramData");
-				if(root.IsEmpty())
-					root = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-				var folder = Path.Combine(root, this.CompanyName, this.ProductName);
-				Directory.CreateDirectory(folder);
-				return folder;
+				if(this._productCommonAppDataFolder == null)
+				{
+					var root = Environment.GetEnvironmentVariable("ProgramData");
+					if(root.IsEmpty())
+						root = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+					this._productCommonAppDataFolder = Directory.CreateDirectory(Path.Combine(root, this.CompanyName, this.ProductName)).FullName;
+				}
+				return this._productCommonAppDataFolder;
 			}
 		}
+
+		string _productCommonAppDataFolder;
 
 		public bool IsDebugBuild => this.Assembly.GetCustomAttribute<DebuggableAttribute>()?.IsJITOptimizerDisabled == true;
 
