@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.ServiceModel;
@@ -46,13 +47,21 @@ namespace QuabeNix.ZALVOTOInventory.Server
 			binding.Security.Mode = SecurityMode.None;
 			using(var host = new ServiceHost(new AgentProtocolService()))
 			{
+				// One connection at a time: Mono's binary encoding loses its dictionary strings across connections open at once.
+				host.Description.Behaviors.Add(new System.ServiceModel.Description.ServiceThrottlingBehavior { MaxConcurrentSessions = 1 });
 				host.AddServiceEndpoint(typeof(IAgentProtocolInterface), binding, $"net.tcp://127.0.0.1:{port}/{nameof(IAgentProtocolInterface)}");
 				host.Open();
 				// One call first, on a thread of its own (Mono's client leaves a transaction scope on its thread): Mono's
 				// service host fails calls that open its instance at the same time.
-				var warmUp = new Thread(() => new ChannelFactory<IAgentProtocolInterface>(binding, host.Description.Endpoints[0].Address).CreateChannel().SendMessage(null));
+				var warmUp = new Thread(() =>
+				{
+					var channel = new ChannelFactory<IAgentProtocolInterface>(binding, host.Description.Endpoints[0].Address).CreateChannel();
+					channel.SendMessage(null);
+					((IClientChannel)channel).Close();
+				});
 				warmUp.Start();
 				warmUp.Join();
+				MendListener(host.ChannelDispatchers[0].Listener);
 				StartRelay();
 				Console.WriteLine($"Listening on 127.0.0.1:{port}; config written to {Path.GetFullPath(configFile)}");
 				string line;
@@ -119,6 +128,38 @@ namespace QuabeNix.ZALVOTOInventory.Server
 		}
 
 		static void Queue(IAgentMessage message) => Outbox.Enqueue(message);
+
+		/// <summary>
+		/// Mono's net.tcp listener drops a new client when a channel that it accepted before can no longer give its remote
+		/// address, and misses one that connects while it starts to wait; either client then waits for ever for the answer
+		/// to its preamble. Here it keeps no accepted channels, and it is woken every 100 ms while a client waits in its queue.
+		/// </summary>
+		static void MendListener(object listener)
+		{
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+			for(FieldInfo inner; (inner = listener.GetType().GetField("inner_listener", flags)) != null;)
+				listener = inner.GetValue(listener);
+			listener.GetType().GetField("accepted_channels", flags)?.SetValue(listener, new NoChannels());
+			var clients = listener.GetType().GetField("accepted_clients", flags)?.GetValue(listener) as System.Collections.ICollection;
+			var waiting = listener.GetType().GetField("accept_handles", flags)?.GetValue(listener) as IList<ManualResetEvent>;
+			if(clients == null || waiting == null)
+				return;
+			new Thread(() =>
+			{
+				while(true)
+				{
+					Thread.Sleep(100);
+					try
+					{
+						if(clients.Count > 0 && waiting.Count > 0)
+							waiting[0].Set();
+					}
+					catch(ArgumentOutOfRangeException)
+					{
+					}
+				}
+			}) { IsBackground = true }.Start();
+		}
 
 		/// <summary>
 		/// The relay: a posted message is decrypted and printed, and answered with the next queued message, encrypted
@@ -246,6 +287,13 @@ namespace QuabeNix.ZALVOTOInventory.Server
 				Console.WriteLine($"  scan file unreadable: {error.Message}");
 			}
 			File.Delete(fileName);
+		}
+	}
+
+	sealed class NoChannels : SynchronizedCollection<IDuplexSessionChannel>
+	{
+		protected override void InsertItem(int index, IDuplexSessionChannel item)
+		{
 		}
 	}
 
