@@ -15,7 +15,10 @@ return;
 var newStatus = client.UpdateQAModeOverride(StatusOverride.AsString());
 QAMode.Inventory.Agent.StatusOverride = newStatus;
 if (newStatus == nameof(AgentStatus.External))
+{
+client.Dispose();
 throw new Exception("QAMode");
+}
 }
 
 public TimeSpan? QAHeartbeatInterval

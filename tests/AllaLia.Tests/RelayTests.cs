@@ -72,6 +72,20 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		}
 
 		[Fact]
+		public void InQAModeTheServersExternalStatusTurnsTheAgentExternal()
+		{
+			using(var home = new AgentHome())
+			{
+				home.Variables["QUABENIX_QA_MODE"] = "1";
+				home.Variables["QUABENIX_DEBUG_SITES"] = "Agent";
+				using(var server = home.ConfiguredServer("status External", "uninstall"))
+				using(var agent = home.Start())
+					server.WaitFor("Relay Message AgentUninstallResponse");
+				Assert.Contains("QAMode", home.Setting("IsExternalError"));
+			}
+		}
+
+		[Fact]
 		public void APageNotFoundGivesNoResponse()
 		{
 			using(var home = ExternalHome(out var server, out _, "notfound true"))

@@ -66,18 +66,5 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 				Assert.Contains(": refused", server.Output);
 			}
 		}
-
-		[Fact]
-		public void InQAModeTheServersExternalStatusTurnsTheAgentExternal()
-		{
-			using(var home = new AgentHome())
-			{
-				home.Variables["QUABENIX_QA_MODE"] = "1";
-				using(var server = home.ConfiguredServer("status External"))
-				using(var agent = home.Start())
-					AgentHome.WaitUntil(() => home.Setting("IsExternalError") != null);
-				Assert.Contains("QAMode", home.Setting("IsExternalError"));
-			}
-		}
 	}
 }
