@@ -103,10 +103,9 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 			using(var server = home.ConfiguredServer("version 99.0.0.0"))
 			{
 				using(var agent = home.Start())
-					AgentHome.WaitUntil(() => home.LogText.Contains("Agent installer failed to finish"));
+					AgentHome.WaitUntil(() => home.LogText.Contains("AllData: "));
 				Assert.Contains("AgentInstaller ran with: /s", File.ReadAllText(Path.Combine(home.Root, "temp", "AllaLiaInstaller.log")));
 				Assert.Contains("ExitCode: 0", home.LogText);
-				Assert.Contains("AllData: ", home.LogText);
 			}
 		}
 	}
