@@ -59,7 +59,6 @@ namespace QuabeNix.ZALVOTOInventory
                 Server = new Server();
                 OutboundQueue = new OutboundMessageQueue();
                 InboundQueue = new InboundMessageQueue();
-                DeployRunner.EnqueuePendingDeployWithAgentRequest();
             }
             catch (FileNotFoundException ex)
             {

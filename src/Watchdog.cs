@@ -154,6 +154,7 @@ namespace QuabeNix.ZALVOTOInventory
 				{
 					this.InitializeDatabase();
 					Program.InboundQueue.Initialize();
+					Deploy.DeployRunner.EnqueuePendingDeployWithAgentRequest();
 					ServiceThread.Start();
 					Program.OutboundQueue.SendMessage(new AllaLia.AgentStartStopDetails(false));
 					InstallerUtility.CleanupDownloadsFolder();

@@ -43,7 +43,7 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 			using(var home = new AgentHome())
 			using(var server = home.ConfiguredServer())
 			{
-				var deploy = Path.Combine(home.DataFolder, "Deploy");
+				var deploy = Directory.CreateDirectory(Path.Combine(home.DataFolder, "Deploy")).FullName;
 				foreach(var file in Directory.GetFiles(RunnerFolder(home, "runner")))
 					File.Copy(file, Path.Combine(deploy, Path.GetFileName(file)));
 				var pending = Path.Combine(home.DataFolder, "DeployWithAgentRequest.db");
