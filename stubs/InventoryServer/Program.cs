@@ -51,6 +51,7 @@ namespace QuabeNix.ZALVOTOInventory.Server
 				host.Description.Behaviors.Add(new System.ServiceModel.Description.ServiceThrottlingBehavior { MaxConcurrentSessions = 1 });
 				host.AddServiceEndpoint(typeof(IAgentProtocolInterface), binding, $"net.tcp://127.0.0.1:{port}/{nameof(IAgentProtocolInterface)}");
 				host.Open();
+				MendListener(host.ChannelDispatchers[0].Listener);
 				// One call first, on a thread of its own (Mono's client leaves a transaction scope on its thread): Mono's
 				// service host fails calls that open its instance at the same time.
 				var warmUp = new Thread(() =>
@@ -61,7 +62,6 @@ namespace QuabeNix.ZALVOTOInventory.Server
 				});
 				warmUp.Start();
 				warmUp.Join();
-				MendListener(host.ChannelDispatchers[0].Listener);
 				StartRelay();
 				Console.WriteLine($"Listening on 127.0.0.1:{port}; config written to {Path.GetFullPath(configFile)}");
 				string line;
