@@ -49,7 +49,7 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		[Fact]
 		public void AScanRequestIsRunAndItsStepsAndResultReachTheServer()
 		{
-			var output = RunUntil("Message AgentScanResponse", "scan Computer Bogus ScanDelaySeconds=2");
+			var output = RunUntil("Message AgentScanResponse", "scan Computer Bogus ScanDelaySeconds=10");
 			Assert.Contains(": Scanning Computer", output);
 			Assert.Contains("Scanners: 2 | Bogus | Unknown scanner: Bogus", output);
 		}
