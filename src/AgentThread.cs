@@ -80,15 +80,14 @@ namespace QuabeNix.ZALVOTOInventory
 
 		static IActivityTracer Tracer => Program.Info.Tracer;
 
-		IAgentMessage GetOfflineMessage()
+		IAgentMessage GetOfflineMessage(out object offlineMessageId)
 		{
 			using(var connection = DatabaseManager.Current.Connect())
 			{
 				var row = connection.QueryOne("select OfflineMessageId, Data from OfflineMessages order by OfflineMessageId limit 1");
+				offlineMessageId = row?[0];
 				if(row == null)
 					return null;
-
-				connection.Execute("delete from OfflineMessages where OfflineMessageId = @0", row[0]);
 
 				return new Streamer().Deserialize<IAgentMessage>((byte[])row[1]);
 			}
@@ -117,11 +116,13 @@ namespace QuabeNix.ZALVOTOInventory
 							{
 								using(var internalConnection = new AgentClientConnection())
 								{
-									var otherMessage = this.GetOfflineMessage();
+									var otherMessage = this.GetOfflineMessage(out var offlineMessageId);
 									if(otherMessage == null)
 										break;
 
 									var otherResponse = internalConnection.SendMessage(otherMessage);
+									using(var connection = DatabaseManager.Current.Connect())
+										connection.Execute("delete from OfflineMessages where OfflineMessageId = @0", offlineMessageId);
 									Program.InboundQueue.ProcessMessage(otherResponse);
 								}
 							}

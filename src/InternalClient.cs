@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -54,11 +55,11 @@ AddHeader(Headers.RequestId, encrypted.Base64Encode());
 AddHeader(Headers.Signature, signature.Base64Encode());
 
 Channel.Connect(ClientProtocolVersion);
+VerifySignature(requestId);
 ServerVersion = GetHeader(Headers.Version).AsVersion();
 if (ServerVersion != version)
 GetNewInstallerAndUpgrade(ServerVersion);
 
-VerifySignature();
 ThrowErrorHeader();
 }
 Channel.InnerChannel.OperationTimeout = NormalTimeout;
@@ -66,7 +67,7 @@ Channel.InnerChannel.OperationTimeout = NormalTimeout;
 catch (Exception ec)
 {
 Cleanup();
-ec.Data["Address"] = Channel.Address;
+ec.Data["Address"] = address;
 throw;
 }
 }
@@ -227,7 +228,9 @@ return OperationContext.Current.IncomingMessageHeaders.GetHeader<string>(index);
 private void GetNewInstallerAndUpgrade(Version newVersion)
 {
 Channel.InnerChannel.OperationTimeout = NormalTimeout;
-var installerBytes = Channel.GetInstaller().ReadToEnd();
+byte[] installerBytes;
+using (var installer = Channel.GetInstaller())
+installerBytes = installer.ReadToEnd();
 Program.DownloadAndInstallAsync(null, installerBytes, newVersion).Wait();
 }
 
@@ -266,13 +269,13 @@ throw;
 error?.Throw();
 }
 
-private void VerifySignature()
+private void VerifySignature(byte[] sentRequestId)
 {
 var encryptedKey = GetHeader(Headers.RequestId).Base64Decode();
 var requestId = Program.PrivateKey.Key.DecryptKey(encryptedKey);
 var signature = GetHeader(Headers.Signature).Base64Decode();
 var signed = Program.Config.ServerPublicKey.VerifySignature(requestId, signature);
-if (!signed)
+if (!signed || !requestId.SequenceEqual(sentRequestId))
 throw new AgentPublicKeyException();
 }
 

@@ -216,6 +216,7 @@ namespace QuabeNix.ZALVOTOInventory
                     WebConnection.PrepareClient(client);
                     await client.DownloadFileTaskAsync(new Uri(downloadUrl), fileName);
                 }
+                return fileName;
             }
 
             if (bytes == null)

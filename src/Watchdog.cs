@@ -138,7 +138,7 @@ namespace QuabeNix.ZALVOTOInventory
 
 				var win32Exception = error as System.ComponentModel.Win32Exception;
 				if(win32Exception != null)
-					return win32Exception.ErrorCode;
+					return win32Exception.NativeErrorCode;
 
 				return 1;
 			}

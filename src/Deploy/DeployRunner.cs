@@ -150,11 +150,11 @@ namespace QuabeNix.ZALVOTOInventory.Deploy
 						url = client.DownloadString(url);
 						if(url.IsNotEmpty())
 						{
-							foreach(var file in LocalProgramFilesFolder.GetFiles())
-								file.TryDelete();
-
 							var cabFile = TempFolder.User.Process.GetTempFileName();
 							client.DownloadFile(url, cabFile);
+
+							foreach(var file in LocalProgramFilesFolder.GetFiles())
+								file.TryDelete();
 							Compression.DecompressAllFilesFromCab(cabFile, LocalProgramFilesFolder.FullName);
 						}
 					}
@@ -174,8 +174,9 @@ namespace QuabeNix.ZALVOTOInventory.Deploy
 
 							File.WriteAllBytes(targetFile, content);
 						}
-						catch(Exception)
+						catch(Exception error)
 						{
+							Log.Current.Error(error);
 						}
 					}
 				}

@@ -27,6 +27,7 @@ namespace QuabeNix.ZALVOTOInventory.Server
 		public static string StatusOverride;
 		public static bool ScanStepAnswer = true;
 		public static string Version;
+		public static int FailMessage;
 		static string HeartbeatInterval;
 		static bool RelayPageNotFound;
 		static string DeployCab;
@@ -117,11 +118,14 @@ namespace QuabeNix.ZALVOTOInventory.Server
 				case "notfound":
 					RelayPageNotFound = bool.Parse(words[1]);
 					break;
+				case "fail":
+					FailMessage = int.Parse(words[1]);
+					break;
 				case "steps":
 					ScanStepAnswer = bool.Parse(words[1]);
 					break;
 				default:
-					Console.WriteLine("commands: status Internal|External, uninstall, deployfiles <folder>, deployfile <name> <text>, deploycab <cab>, deploy <request>, scan <scanner or Setting=Value ...>, steps true|false, version <agent version>, interval <relay heartbeat interval>, notfound true|false, quit");
+					Console.WriteLine("commands: status Internal|External, uninstall, deployfiles <folder>, deployfile <name> <text>, deploycab <cab>, deploy <request>, scan <scanner or Setting=Value ...>, steps true|false, fail <n>, version <agent version>, interval <relay heartbeat interval>, notfound true|false, quit");
 					return;
 			}
 			Console.WriteLine("OK " + string.Join(" ", words));
@@ -328,19 +332,20 @@ namespace QuabeNix.ZALVOTOInventory.Server
 		{
 			this.AgentKey = new RsaPublicKey(Header(Headers.PublicKey).AsXElement());
 			Reply(Headers.Version, Program.Version ?? Header(Headers.Version));
+			// The agent's request id comes back, encrypted to its key and signed with this server's.
 			var requestId = Guid.NewGuid().ToByteArray();
-			Reply(Headers.RequestId, this.AgentKey.EncryptKey(requestId).Base64Encode());
-			Reply(Headers.Signature, Program.Key.Sign(requestId).Base64Encode());
 			bool proven;
 			try
 			{
-				var agentRequestId = Program.Key.DecryptKey(Header(Headers.RequestId).Base64Decode());
-				proven = this.AgentKey.VerifySignature(agentRequestId, Header(Headers.Signature).Base64Decode());
+				requestId = Program.Key.DecryptKey(Header(Headers.RequestId).Base64Decode());
+				proven = this.AgentKey.VerifySignature(requestId, Header(Headers.Signature).Base64Decode());
 			}
 			catch(Exception)
 			{
 				proven = false;
 			}
+			Reply(Headers.RequestId, this.AgentKey.EncryptKey(requestId).Base64Encode());
+			Reply(Headers.Signature, Program.Key.Sign(requestId).Base64Encode());
 			Console.WriteLine($"Connect {Header(Headers.ClientId)} version {Header(Headers.Version)} protocol {clientProtocolVersion}: {(proven ? "proven" : "refused")}");
 			if(!proven)
 			{
@@ -380,6 +385,8 @@ namespace QuabeNix.ZALVOTOInventory.Server
 			}
 			if(this.AgentKey == null)
 				return null;
+			if(Interlocked.Decrement(ref Program.FailMessage) == 0)
+				throw new InvalidOperationException("fail: this message is refused");
 			var streamer = new Streamer();
 			var message = streamer.Deserialize<IAgentMessage>(Program.Key.Decrypt(data));
 			Program.Print(message);

@@ -39,6 +39,7 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 
 				using(var server = home.StartServer(out var config))
 				{
+					server.Command("fail 2");
 					home.Run($"/config {config}");
 					using(var agent = home.Start())
 					{
@@ -52,11 +53,12 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		}
 
 		[Fact]
-		public void AServerWithAnotherKeyIsRefusedAndTheAgentTurnsExternal()
+		public void AServerWithAnotherKeyIsRefusedBeforeItsInstallerAndTheAgentTurnsExternal()
 		{
 			using(var home = new AgentHome())
 			using(var server = home.StartServer(out var config))
 			{
+				server.Command("version 99.0.0.0");
 				var port = Regex.Match(File.ReadAllText(config), "<ServerPort>(\\d+)<").Groups[1].Value;
 				home.Run($"/config {home.WriteConfig("other.xml", "localhost", int.Parse(port), Guid.NewGuid(), new RsaPrivateKey().PublicKey)}");
 				using(var agent = home.Start())
@@ -64,6 +66,7 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 				Assert.Contains("AgentPublicKeyException", home.Setting("IsExternalError"));
 				Assert.Equal("True", home.Setting("IsExternal"));
 				Assert.Contains(": refused", server.Output);
+				Assert.DoesNotContain("GetInstaller", server.Output);
 			}
 		}
 	}
