@@ -42,11 +42,11 @@ namespace QuabeNix.ZALVOTOInventory
 
 			// Reads each setting from the current SQLite database. Open returns null when the
 			// resulting config is not valid.
-			config.AgentId = ((SqliteDatabaseManager)DatabaseManager.Current).ReadSetting("AgentId").AsGuid();
-			config.ServerHostName = ((SqliteDatabaseManager)DatabaseManager.Current).ReadSetting("ServerHostName");
-			config.ServerPort = ((SqliteDatabaseManager)DatabaseManager.Current).ReadSetting("ServerPort").AsInt();
+			config.AgentId = DatabaseManager.Current.ReadSetting("AgentId").AsGuid();
+			config.ServerHostName = DatabaseManager.Current.ReadSetting("ServerHostName");
+			config.ServerPort = DatabaseManager.Current.ReadSetting("ServerPort").AsInt();
 
-			var serverPublicKey = ((SqliteDatabaseManager)DatabaseManager.Current).ReadSetting("ServerPublicKey");
+			var serverPublicKey = DatabaseManager.Current.ReadSetting("ServerPublicKey");
 
 			// An empty key setting leaves ServerPublicKey unset instead of failing XML parsing.
 			if (serverPublicKey.IsNotEmpty())
@@ -63,10 +63,10 @@ namespace QuabeNix.ZALVOTOInventory
 			{
 				AgentId = Guid.NewGuid();
 			}
-			((SqliteDatabaseManager)DatabaseManager.Current).WriteSetting("AgentId", AgentId.ToString());
-			((SqliteDatabaseManager)DatabaseManager.Current).WriteSetting("ServerHostName", ServerHostName);
-			((SqliteDatabaseManager)DatabaseManager.Current).WriteSetting("ServerPort", ServerPort.ToString());
-			((SqliteDatabaseManager)DatabaseManager.Current).WriteSetting("ServerPublicKey", ServerPublicKey.ToString());
+			DatabaseManager.Current.WriteSetting("AgentId", AgentId.ToString());
+			DatabaseManager.Current.WriteSetting("ServerHostName", ServerHostName);
+			DatabaseManager.Current.WriteSetting("ServerPort", ServerPort.ToString());
+			DatabaseManager.Current.WriteSetting("ServerPublicKey", ServerPublicKey.ToString());
 		}
 	}
 
@@ -95,7 +95,7 @@ namespace QuabeNix.ZALVOTOInventory
 		{
 			// Session 0 always returns null here.
 			if (sessionId <= 0) return null;
-			if (!QuabeNix.Win32.WTSQuerySessionInformation(QuabeNix.Win32.WTS_CURRENT_SERVER_HANDLE, sessionId, wtsField, out IntPtr buffer, out uint bufferSize))
+			if (!WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE, sessionId, wtsField, out IntPtr buffer, out uint bufferSize))
 			{
 				return null;
 			}
@@ -111,7 +111,7 @@ namespace QuabeNix.ZALVOTOInventory
 		{
 			var result = new System.Collections.Generic.Dictionary<int, string>();
 			int structSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
-			if (QuabeNix.Win32.WTSEnumerateSessions(out IntPtr sessionInfoPtr, out uint count))
+			if (WTSEnumerateSessions(out IntPtr sessionInfoPtr, out uint count))
 			{
 				IntPtr current = sessionInfoPtr;
 
@@ -131,7 +131,7 @@ namespace QuabeNix.ZALVOTOInventory
 				}
 
 				// Prevents memory leak
-				QuabeNix.Win32.WTSFreeMemory(sessionInfoPtr);
+				WTSFreeMemory(sessionInfoPtr);
 			}
 
 			return result;
@@ -252,7 +252,7 @@ namespace QuabeNix.ZALVOTOInventory
 
 		public static Task ShutdownWithErrorAsync(Exception ex)
 		{
-			return QuabeNix.Threading.Tasks.Run(ShutdownWithError, ex);
+			return Tasks.Run(ShutdownWithError, ex);
 		}
 
 		public static bool Start(string[] args)

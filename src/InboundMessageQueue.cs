@@ -25,7 +25,7 @@ _runner = new OnDemand<DeployRunner>();
 
 public override string ToString() => $"{GetType().Name} PendingScans: {PendingScanCount}";
 
-private DeployRunner DeployRunner => (DeployRunner) _runner;
+private DeployRunner DeployRunner => _runner;
 private static IActivityTracer Tracer => Program.Info.Tracer;
 
 private void DeleteOldScans(SqliteConnection db)

@@ -216,7 +216,7 @@ namespace QuabeNix.ZALVOTOInventory
 					return;
 			}
 
-			Log.Current.Error(message + Environment.NewLine + e.ExceptionObject.AsString(), (EventLogId)CommonEventLogIds.ProgramErrorUnhandled);
+			Log.Current.Error(message + Environment.NewLine + e.ExceptionObject.AsString(), CommonEventLogIds.ProgramErrorUnhandled);
 		}
 
 		internal Task WaitForStopAsync()

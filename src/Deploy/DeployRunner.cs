@@ -79,7 +79,7 @@ namespace QuabeNix.ZALVOTOInventory.Deploy
 			}
 		}
 
-		public static string LocalProgramFilesHash => (string)_localProgramFilesHash;
+		public static string LocalProgramFilesHash => _localProgramFilesHash;
 
 		static IActivityTracer Tracer => Program.Info.Tracer;
 
