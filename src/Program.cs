@@ -240,8 +240,7 @@ namespace QuabeNix.ZALVOTOInventory
                 return guid;
 
             var oldValue = IntPtr.Zero;
-            // ReSharper disable once InconsistentNaming
-            var _ = Win32.Wow64DisableWow64FsRedirection(ref oldValue);
+            Win32.Wow64DisableWow64FsRedirection(ref oldValue);
 
             guid = FindAgentUninstallGuid(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall");
             if (guid != Guid.Empty)
