@@ -18,14 +18,14 @@ protected override RsaPrivateKey SourcePrivateKey
 get { return Program.PrivateKey.Key; }
 }
 
-public ExternalClientResponse Submit(byte[] stream, string messageKey, string privateMessageKey, Transfer debugMessage)
+public ExternalClientResponse Submit(byte[] data, string messageKey, string privateMessageKey, Transfer debugMessage)
 {
 try
 {
 AddHeader(Headers.AgentGuid, Program.Config.AgentId);
 AddHeader(Headers.ServerPublicKey, Program.Config.ServerPublicKey);
 AddHeader(Headers.AcceptDownloadUrl, true.ToString());
-var result = Submit(stream, messageKey, privateMessageKey, "*", debugMessage);
+var result = Submit(data, messageKey, privateMessageKey, "*", debugMessage);
 AgentHeartbeatThread.SetExternalHeartbeatInterval(result.GetHeader(Headers.HeartbeatInterval).AsTimeSpan());
 if (result.ContentType == "AgentInstaller.exe")
 {

@@ -64,10 +64,10 @@ ThrowErrorHeader();
 }
 Channel.InnerChannel.OperationTimeout = NormalTimeout;
 }
-catch (Exception ec)
+catch (Exception ex)
 {
 Cleanup();
-ec.Data["Address"] = address;
+ex.Data["Address"] = address;
 throw;
 }
 }
