@@ -93,7 +93,7 @@ Dispose(true);
 
 private static IActivityTracer Tracer => Program.Info.Tracer;
 
-#region IAgentProtocolInterface Members
+#region IAgentClient Members
 
 public IAgentMessage SendMessage(IAgentMessage message)
 {
