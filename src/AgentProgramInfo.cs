@@ -8,7 +8,6 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using QuabeNix;
 using QuabeNix.Data;
-using QuabeNix.Data.SQLite;
 using QuabeNix.Diagnostics;
 using QuabeNix.ZALVOTOInventory;
 using QuabeNix.AllaLia;
