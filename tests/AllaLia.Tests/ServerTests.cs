@@ -62,7 +62,7 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 				var port = Regex.Match(File.ReadAllText(config), "<ServerPort>(\\d+)<").Groups[1].Value;
 				home.Run($"/config {home.WriteConfig("other.xml", "localhost", int.Parse(port), Guid.NewGuid(), new RsaPrivateKey().PublicKey)}");
 				using(var agent = home.Start())
-					AgentHome.WaitUntil(() => home.Setting("IsExternalError") != null);
+					AgentHome.WaitUntil(() => home.Setting("IsExternal") != null);
 				Assert.Contains("AgentPublicKeyException", home.Setting("IsExternalError"));
 				Assert.Equal("True", home.Setting("IsExternal"));
 				Assert.Contains(": refused", server.Output);
