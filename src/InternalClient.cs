@@ -307,10 +307,7 @@ public ConnectionChannel(Binding binding, EndpointAddress endpoint, InternalClie
     : base(binding, endpoint)
 {
 Client = client;
-Address = endpoint.ToString();
 }
-
-public string Address { get; }
 
 public int Connect(int clientProtocolVersion)
 {
