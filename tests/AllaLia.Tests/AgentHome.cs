@@ -17,6 +17,12 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 		public static readonly string RepositoryFolder = FindRepository();
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "AllaLiaTest-" + Guid.NewGuid().ToString("N"));
 
+		// Mono makes its machine key pair on first use: made here once, agents started side by side don't each make one and overwrite another's.
+		static AgentHome()
+		{
+			Encryption.ProtectForMachine(new byte[1], out _);
+		}
+
 		public AgentHome()
 		{
 			Directory.CreateDirectory(Path.Combine(this.Root, "temp"));
